@@ -2,7 +2,6 @@ namespace data.sql.v1
 {
     using data.sql.v1.Core.DataConfig;
     using data.sql.v1.DB;
-    using Newtonsoft.Json.Linq;
     using System;
     using System.Collections.Generic;
     using System.Data;
@@ -130,8 +129,7 @@ namespace data.sql.v1
         {
             DbParameter _parameter = _command.CreateParameter();
             _parameter.ParameterName = _name;
-            //valores que llegan como JSON
-            _parameter.Value = (_value is JValue _json ? _json.Value : _value) ?? DBNull.Value;
+            _parameter.Value = _value ?? DBNull.Value;
             _command.Parameters.Add(_parameter);
         }
     }
