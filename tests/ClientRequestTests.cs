@@ -1,4 +1,5 @@
 using domain.client.Helper;
+using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
@@ -24,18 +25,19 @@ namespace domain.client.tests
             var request = new ClientRequest();
             request.petitions.Add(Table(1, code, ("C_ARCHIVO", code), ("NOMBRE_ARCHIVO", "uno.txt")));
             request.petitions.Add(Table(2, code, ("NOMBRE_ARCHIVO", "dos.txt")));
-            var select = Table(0, code);
-            select.condition = "NOMBRE_ARCHIVO LIKE 'dos%'";
-            request.petitions.Add(select);
+            var old = Table(0, code);
+            old.condition = "NOMBRE_ARCHIVO = 'uno.txt'";
+            request.petitions.Add(old);
+            request.petitions.Add(Table(0, code));
             request.petitions.Add(Table(3, code));
             request.petitions.Add(Table(0, code));
 
             var responses = request.Execute();
 
             Assert.Empty(request.errores);
-            Assert.Equal(new[] { 1, 1, 1, 1, 0 }, responses.Select(r => r.rowsCount));
-            Assert.Equal("dos.txt", responses[2].rows.Single()["NOMBRE_ARCHIVO"]);
-            Assert.Equal(select.token, responses[2].token);
+            Assert.Equal(new[] { 1, 1, 0, 1, 1, 0 }, responses.Select(r => r.rowsCount));
+            Assert.Equal("dos.txt", responses[3].rows.Single()["NOMBRE_ARCHIVO"]);
+            Assert.Equal(old.token, responses[2].token);
             Assert.Equal("dbo", request.databaseName);
             Assert.Equal("app", responses[0].userName);
         }
@@ -62,37 +64,38 @@ namespace domain.client.tests
         [Fact]
         public void Execute_FailingPetitionReportsItsTokenAndTheNextStillRuns()
         {
-            var request = new ClientRequest();
-            var wrong = new Petition() { table = "NO_EXISTE" };
-            request.petitions.Add(wrong);
-            request.petitions.Add(Table(0, Setup.AddFile()));
+            // como lo envía el front end: JSON
+            var request = JsonConvert.DeserializeObject<ClientRequest>("{ petitions: [ { token: 'mala', table: 'NO_EXISTE' }, "
+                + "{ table: 'W_ARCHIVO', filters: [ { name: 'C_ARCHIVO', value: '" + Setup.AddFile() + "' } ] } ] }");
 
             var responses = request.Execute();
 
             var error = Assert.Single(request.errores);
-            Assert.Equal(wrong.token, error.token);
+            Assert.Equal("mala", error.token);
             Assert.Contains("NO_EXISTE", error.message);
-            Assert.Equal(wrong.token, Assert.Single(responses[0].errors).token);
+            Assert.Equal("mala", Assert.Single(responses[0].errors).token);
             Assert.Equal(1, responses[1].rowsCount);
         }
 
-        [Fact]
-        public void Execute_UnknownConnectionIsReportedFromTheClient()
+        [Theory]
+        [InlineData("NO_EXISTE", "CL")]
+        [InlineData("SRVSQL_CERRADO", "DB")]
+        public void Execute_ReportsAConnectionThatCannotBeUsed(string connectTo, string origin)
         {
-            var request = new ClientRequest() { connectTo = "NO_EXISTE" };
+            var request = new ClientRequest() { connectTo = connectTo };
             request.petitions.Add(new Petition() { table = "W_ARCHIVO" });
 
             Assert.Empty(request.Execute());
 
             var error = Assert.Single(request.errores);
-            Assert.Equal("CL", error.origin);
-            Assert.Contains("NO_EXISTE", error.message);
+            Assert.Equal(origin, error.origin);
+            Assert.Equal("", error.token);
         }
 
         [Theory]
         [InlineData(true, 0L)]
         [InlineData(false, 1L)]
-        public void Execute_TransactionIsRolledBackWhenThePetitionFails(bool transaction, long rowsLeft)
+        public void Execute_TransactionIsRolledBackOnFailureAndCommittedOnSuccess(bool transaction, long rowsLeft)
         {
             var code = Setup.NewCode();
             var petition = new Petition() { table = "W_ARCHIVO", type = 1, transaction = transaction };
@@ -104,11 +107,14 @@ namespace domain.client.tests
             });
             var request = new ClientRequest();
             request.petitions.Add(petition);
+            var next = Table(1, null, ("C_ARCHIVO", code + "-2"));
+            next.transaction = true;
+            request.petitions.Add(next);
 
             request.Execute();
 
             Assert.Single(request.errores);
-            Assert.Equal(rowsLeft, Setup.Exec("SELECT COUNT(*) FROM W_ARCHIVO WHERE C_ARCHIVO = @c", ("@c", code)));
+            Assert.Equal(rowsLeft + 1, Setup.Exec("SELECT COUNT(*) FROM W_ARCHIVO WHERE C_ARCHIVO LIKE @c", ("@c", code + "%")));
         }
 
         [Fact]
