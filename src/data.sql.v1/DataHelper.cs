@@ -77,8 +77,8 @@ namespace data.sql.v1
             if (_script != null)
                 return Procedure(_connection, _transaction, _script.value.ToString(), _request.items.Where(i => i != _script));
 
-            DbCommand _command = NewCommand(_connection, _transaction, _request.items);
             var _items = _request.items;
+            DbCommand _command = NewCommand(_connection, _transaction, _items);
             string _sql;
             switch (_request.type)
             {
@@ -98,9 +98,12 @@ namespace data.sql.v1
             }
             if (_request.type != 1)
             {
-                var _where = _request.filters.Select((f, i) => f.name + " = @filtro" + i).ToList();
+                var _where = new List<string>();
                 for (int i = 0; i < _request.filters.Count; i++)
+                {
+                    _where.Add(_request.filters[i].name + " = @filtro" + i);
                     AddParameter(_command, "@filtro" + i, _request.filters[i].value);
+                }
                 if (!string.IsNullOrEmpty(_request.condition)) _where.Add("(" + _request.condition + ")");
                 if (_where.Count > 0) _sql += " WHERE " + string.Join(" AND ", _where);
             }
