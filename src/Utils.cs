@@ -177,7 +177,8 @@ namespace domain.client
             var item = new Dictionary<string, dynamic>();
             foreach (string _key in HttpContext.Current.Session)
             {
-                item.Add(_key, HttpContext.Current.Session[_key]);
+                //la clave del usuario no va al cliente
+                if (_key != "SESSION_PWD") item.Add(_key, HttpContext.Current.Session[_key]);
             }
             string json = Newtonsoft.Json.JsonConvert.SerializeObject(item);
             byte[] jsonBytes = System.Text.Encoding.UTF8.GetBytes(json);

@@ -99,11 +99,13 @@ namespace domain.client.tests
         {
             var context = Setup.NewContext();
             context.Session["SESSION_ID"] = "usuario";
+            context.Session["SESSION_PWD"] = "clave";
 
             Utils.SetValueOfCookieBase();
 
             var token = global.helper.Utils.GetObjBase64Reverse(context.Response.Cookies["appToken"].Value);
             Assert.Equal("usuario", token["SESSION_ID"]);
+            Assert.False(token.ContainsKey("SESSION_PWD"));
         }
     }
 }
