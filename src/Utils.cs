@@ -93,7 +93,7 @@ namespace domain.client
                 {
                     if (firstFila)
                     {
-                        foreach (var cell in row.Cells())
+                        foreach (var cell in row.Cells(1, row.LastCellUsed().Address.ColumnNumber))
                         {
                             cabecera.Add(cell.Value.ToString());
                         }
@@ -115,6 +115,7 @@ namespace domain.client
             catch (Exception e)
             {
                 string error = e.Message;
+                throw new Exception(error, e);
             }
             return output;
         }

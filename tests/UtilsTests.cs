@@ -57,9 +57,10 @@ namespace domain.client.tests
             {
                 var sheet = workbook.AddWorksheet("Hoja1");
                 sheet.Cell(1, 1).Value = "Nombre ";
-                sheet.Cell(1, 2).Value = "Edad";
+                sheet.Cell(1, 3).Value = "Edad";
                 sheet.Cell(2, 1).Value = "Ana";
-                sheet.Cell(2, 2).Value = 30;
+                sheet.Cell(2, 2).Value = "sin nombre";
+                sheet.Cell(2, 3).Value = 30;
                 workbook.SaveAs(stream);
             }
 
@@ -68,6 +69,12 @@ namespace domain.client.tests
             var row = Assert.Single(rows);
             Assert.Equal("Ana", row["Nombre"]);
             Assert.Equal("30", row["Edad"]);
+        }
+
+        [Fact]
+        public void ReadExcelFromDB_ReportsAFileItCannotRead()
+        {
+            Assert.ThrowsAny<Exception>(() => Utils.ReadExcelFromDB("no-existe"));
         }
 
         [Fact]
