@@ -137,7 +137,7 @@ namespace domain.client
                 return Responses[0].rows;
             } else
             {
-                return new List<Dictionary<string, dynamic>>();
+                throw new Exception(string.Join(Environment.NewLine, Request.errores.Select(e => e.message)));
             }
         }
 
