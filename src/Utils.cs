@@ -71,8 +71,7 @@ namespace domain.client
         { 
             var _result = DataUtils.DownloadFile(CodigoArchivo, "SRVSQL_FILE", "dbo.W_ARCHIVO");
 
-            var archivo_byte = _result.content;
-            return archivo_byte;
+            return _result.content;
         }
 
         public static List<Dictionary<string, dynamic>> ReadExcelFromDB(string CodigoArchivo)
@@ -114,8 +113,7 @@ namespace domain.client
             }
             catch (Exception e)
             {
-                string error = e.Message;
-                throw new Exception(error, e);
+                throw new Exception(e.Message, e);
             }
             return output;
         }
@@ -143,8 +141,7 @@ namespace domain.client
 
         public static Object GetValueOfData()
         {
-            String a = "";
-            return a;
+            return "";
         }
 
         /// <summary>
