@@ -29,9 +29,9 @@ namespace domain.client
                 name_connectionStrings = "SRVSQL_FILE"
             };
 
-            var _connn = new data.sql.v1.Core.DataSQL(frmServer);
+            var _conn = new data.sql.v1.Core.DataSQL(frmServer);
 
-            var resultado = _connn.RunQuery("SELECT*FROM [W_ARCHIVO] WHERE C_ARCHIVO='" + (CodigoArchivo ?? "").Replace("'", "''") + "'");
+            var resultado = _conn.RunQuery("SELECT*FROM [W_ARCHIVO] WHERE C_ARCHIVO='" + (CodigoArchivo ?? "").Replace("'", "''") + "'");
             byte[] archivo_byte = null;
             InfoFile _infoFile = new InfoFile();
 
@@ -85,7 +85,7 @@ namespace domain.client
                 ClosedXML.Excel.XLWorkbook workbook = new ClosedXML.Excel.XLWorkbook(stream);
                 ClosedXML.Excel.IXLWorksheet worksheet = workbook.Worksheet(1);
                 List<string> cabecera = new List<string>();
-                int colName = 0;
+                int colNumber = 0;
                 bool firstFila = true;
 
                 foreach (var row in worksheet.Rows())
@@ -101,11 +101,11 @@ namespace domain.client
                     else
                     {
                         var fila = new Dictionary<string, dynamic>();
-                        colName = 0;
+                        colNumber = 0;
                         foreach (string cab in cabecera)
                         {
-                            colName = colName + 1;
-                            fila.Add(cab.Trim(), row.Cell(colName).Value.ToString());
+                            colNumber = colNumber + 1;
+                            fila.Add(cab.Trim(), row.Cell(colNumber).Value.ToString());
                         };
                         output.Add(fila);
                     }
