@@ -169,7 +169,6 @@ namespace domain.client.Helper
             foreach (var _result in results)
             {
                 List<ClientResponse.ErrorClientResponse> errors = new List<ClientResponse.ErrorClientResponse>();
-                ClientResponse resp = new ClientResponse();
 
                 foreach (var error in _result.Errors)
                 {
@@ -188,7 +187,7 @@ namespace domain.client.Helper
                         token = _result.token
                     });
                 }
-                resp = new ClientResponse()
+                ClientResponse resp = new ClientResponse()
                 {
                     token = _result.token,
                     startTime = _result.startTime,
